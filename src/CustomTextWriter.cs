@@ -15,7 +15,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         /// The array is kept as passed, not copied; a null array throws at Length and null entries
         /// fail on first use.
         /// </summary>
-        public CustomTextWriter(TextWriter[] writers)
+        public CustomTextWriter(params TextWriter[] writers)
         {
             if(writers.Length < 1)
             {

@@ -185,10 +185,9 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             }
             finally
             {
-                // Runs even after a fatal error, so partial results are kept. The pattern uses MM
-                // (month) where minutes would be, so two runs in the same hour overwrite each
-                // other's copy. Example: a copy taken at 14:05 on 3 May is named with "14.05.ss".
-                book.Save(string.Format("{0}_{1}{2}", path, DateTime.Now.ToString("yyyy-MM-dd HH.MM.ss"), ".xlsx"));
+                // Runs even after a fatal error, so partial results are kept. Example: a copy taken
+                // at 14:05:09 on 3 May 2024 is named with "2024-05-03 14.05.09".
+                book.Save(string.Format("{0}_{1}{2}", path, DateTime.Now.ToString("yyyy-MM-dd HH.mm.ss"), ".xlsx"));
             }
 
             tw.WriteLine(string.Format("- Finished! ({0})", DateTime.Now.Subtract(startTime)));

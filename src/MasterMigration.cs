@@ -13,9 +13,9 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 
         static void Main()
         {
-            // Output goes to the console and to a log file at once. The file name uses MM for the
-            // minute field as well, so two runs in the same hour share one log name.
-            TextWriter tw = new CustomTextWriter(Console.Out, CreateWriterInWorkingDirectory(string.Format("MasterMigration Extract Log {0}", DateTime.UtcNow.ToString("yyyy-MM-dd HH.MM.ss"))));
+            // Output goes to the console and to a log file at once; the file name carries the time
+            // to the second.
+            TextWriter tw = new CustomTextWriter(Console.Out, CreateWriterInWorkingDirectory(string.Format("MasterMigration Extract Log {0}", DateTime.UtcNow.ToString("yyyy-MM-dd HH.mm.ss"))));
 
             tw.WriteLine("Sheets:");
             tw.WriteLine("1 = Companies");
@@ -124,7 +124,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             {
                 Directory.CreateDirectory(logsFolder);
             }
-            string filePath = string.Format("{0}\\{1}.txt", logsFolder, fileName);
+            string filePath = Path.Combine(logsFolder, fileName + ".txt");
 
             if (!File.Exists(filePath))
             {

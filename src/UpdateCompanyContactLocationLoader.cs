@@ -94,7 +94,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                                 var company = Company.Repository.GetCompanyByCode(cols[IDX_CODE]);
                                 if (company == null)
                                 {
-                                    WriteErrorExcel(tw, mainSheet, i, String.Format("Company with code {0} not found on line {1}.", cols[IDX_CODE], i));
+                                    WriteErrorExcel(tw, mainSheet, i, String.Format("Company with code {0} not found on line {1}.", cols[IDX_CODE], i + 1));
                                     // The continue runs inside the using, so the business
                                     // transaction is still disposed for this row.
                                     continue;
@@ -122,9 +122,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                                 }
                                 else
                                 {
-                                    // The row number printed is the zero-based sheet index, which
-                                    // is one less than the row number Excel displays.
-                                    WriteErrorExcel(tw, mainSheet, i, String.Format("#Name {0}... , #CompanyCode {1} , #NUTSCode {2} is not valid, please review line {3}", company.Name, company.Code, cols[IDX_NUTS], i));
+                                    // The row number printed is the one Excel displays.
+                                    WriteErrorExcel(tw, mainSheet, i, String.Format("#Name {0}... , #CompanyCode {1} , #NUTSCode {2} is not valid, please review line {3}", company.Name, company.Code, cols[IDX_NUTS], i + 1));
                                     bt.SetEventDescription(cols[IDX_CODE]);
                                     bt.SetEventResult(BTResultEnum.Error);
                                 }

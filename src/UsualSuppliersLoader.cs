@@ -1,16 +1,11 @@
 using Aspose.Cells;
 using AlneDex.Archive.Client;
-using AlneDex.Entities.Community.BiSupport;
-using AlneDex.Entities.Community.Categories;
 using AlneDex.Entities.Community.Common;
 using AlneDex.Entities.Community.Companies;
 using AlneDex.Entities.Community.Consts;
-using AlneDex.Entities.Community.Currencies;
 using AlneDex.Entities.Community.Interests;
 using AlneDex.Entities.Community.SupportData.BusinessTransactions;
 using AlneDex.ReferenceData.Entities.Client;
-using AlneDex.ReferenceData.Entities.Client.Countries;
-using AlneDex.ReferenceData.Entities.Client.NUTS;
 using System;
 using System.Collections.Generic;
 using System.Configuration;
@@ -20,7 +15,6 @@ using System.Linq;
 using Fenlalio.CommonLibrary.BusinessTransactions;
 using Fenlalio.CommonLibrary.Common;
 using Fenlalio.CommonLibrary.Data;
-using Fenlalio.ReferenceData.Entities.SupportData.ExchangeRates;
 
 namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 {
