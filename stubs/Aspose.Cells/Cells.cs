@@ -42,7 +42,15 @@ namespace Aspose.Cells
         /// </summary>
         public int MaxRow
         {
-            get { return SheetRows().Where(r => r.LastCellNum > 0).Select(r => r.RowNum).DefaultIfEmpty(-1).Max(); }
+            get
+            {
+                var row = sheet.LastRowNum;
+                while (row >= 0 && !(sheet.GetRow(row)?.LastCellNum > 0))
+                {
+                    row--;
+                }
+                return row;
+            }
         }
 
         public int MaxDataRow

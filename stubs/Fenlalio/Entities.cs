@@ -15,7 +15,7 @@ namespace Fenlalio.CommonLibrary.Entities
     {
         public int Id { get; set; }
 
-        public static TransactionOptions DefaultTransactionOptions { get; set; } = new TransactionOptions
+        public static TransactionOptions DefaultTransactionOptions { get; } = new TransactionOptions
         {
             IsolationLevel = IsolationLevel.ReadCommitted,
             Timeout = TransactionManager.DefaultTimeout

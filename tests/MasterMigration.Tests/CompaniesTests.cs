@@ -55,7 +55,7 @@ namespace MasterMigration.Tests
         }
 
         [Fact]
-        public void ARowThatFailsAfterItsCompanyIsFilledIsRolledBack()
+        public void ARowWithNoWantToDOIsMarkedAndLeavesNothingStored()
         {
             TestData.Reset();
             Import(new object[] { "EPS", "Epsilon", "Eps", "PT2", null, "eps@eps.pt" });

@@ -13,24 +13,11 @@ namespace MasterMigration.Tests
         public void MenuRejectsInvalidChoicesAndReportsAFailedJobInConsoleAndLog()
         {
             TestData.Reset();
-            var output = new StringWriter();
-            var consoleOut = Console.Out;
-            var consoleIn = Console.In;
-            Console.SetOut(output);
-            Console.SetIn(new StringReader("9\nabc\n1\n\n"));
-            try
-            {
-                var main = typeof(CompaniesLoader).Assembly.GetType(typeof(CompaniesLoader).Namespace + ".MasterMigration")
-                    .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-                main.Invoke(null, null);
-            }
-            finally
-            {
-                Console.SetOut(consoleOut);
-                Console.SetIn(consoleIn);
-            }
+            var main = typeof(CompaniesLoader).Assembly.GetType(typeof(CompaniesLoader).Namespace + ".MasterMigration")
+                .GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
 
-            var text = output.ToString();
+            var text = TestData.WithConsole("9\nabc\n1\n\n", () => main.Invoke(null, null));
+
             Assert.Contains("7 = UpdateCompanyContactLocation", text);
             Assert.Equal(2, text.Split("Enter a valid number.").Length - 1);
             Assert.Contains("Import process aborted!", text);

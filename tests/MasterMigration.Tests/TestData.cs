@@ -61,6 +61,29 @@ namespace MasterMigration.Tests
             }
         }
 
+        /// <summary>
+        /// Runs the action with the console's input read from input; returns what it wrote to the
+        /// console.
+        /// </summary>
+        public static string WithConsole(string input, Action action)
+        {
+            var output = new StringWriter();
+            var consoleOut = Console.Out;
+            var consoleIn = Console.In;
+            Console.SetOut(output);
+            Console.SetIn(new StringReader(input));
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Console.SetOut(consoleOut);
+                Console.SetIn(consoleIn);
+            }
+            return output.ToString();
+        }
+
         public static string Run(Action<TextWriter> job)
         {
             var tw = new StringWriter();

@@ -27,20 +27,9 @@ namespace MasterMigration.Tests
                 TestData.Write(Path.Combine(Folder, file.Split(':')[0]), "Suppliers",
                     new[] { new object[] { "Company Fiscal Id" } }.Concat(file.Split(':').Skip(1).Select(vat => new object[] { vat })).ToArray());
             }
-            var console = new StringWriter();
-            var consoleOut = Console.Out;
-            var consoleIn = Console.In;
-            Console.SetOut(console);
-            Console.SetIn(new StringReader(answers));
-            try
-            {
-                return TestData.Run(tw => new UsualSuppliersLoader().Process(tw)) + console;
-            }
-            finally
-            {
-                Console.SetOut(consoleOut);
-                Console.SetIn(consoleIn);
-            }
+            string log = null;
+            var console = TestData.WithConsole(answers, () => log = TestData.Run(tw => new UsualSuppliersLoader().Process(tw)));
+            return log + console;
         }
 
         [Fact]
