@@ -185,7 +185,7 @@ namespace Aspose.Cells
 
         /// <summary>
         /// Null for blank, else a string, double, bool, a DateTime for date formats, or a formula's
-        /// cached result. Setting null clears the cell.
+        /// cached result. Setting null clears the cell; any other value is written as text.
         /// </summary>
         public object Value
         {
@@ -222,26 +222,7 @@ namespace Aspose.Cells
                     return;
                 }
                 var cell = row.GetCell(Column) ?? row.CreateCell(Column);
-                if (value is bool)
-                {
-                    cell.SetCellValue((bool)value);
-                }
-                else if (value is DateTime)
-                {
-                    cell.SetCellValue((DateTime)value);
-                }
-                else if (value is string)
-                {
-                    cell.SetCellValue((string)value);
-                }
-                else if (value is IConvertible)
-                {
-                    cell.SetCellValue(Convert.ToDouble(value, CultureInfo.InvariantCulture));
-                }
-                else
-                {
-                    cell.SetCellValue(value.ToString());
-                }
+                cell.SetCellValue(Convert.ToString(value, CultureInfo.InvariantCulture));
             }
         }
 
