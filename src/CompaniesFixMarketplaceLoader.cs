@@ -42,9 +42,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         private DataTable LoadFromExcelFile(TextWriter tw, string sheetName)
         {
 
-            // The two settings are joined by plain concatenation, so ExcelFilePath must end with a
-            // directory separator; Path.Combine with one argument adds nothing.
-            var excelPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
+            // Path.Combine adds the separator when ExcelFilePath has none.
+            var excelPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             //excel import
             DataTable companiesToFix = new DataTable();
             var workbook = new Aspose.Cells.Workbook(excelPath);
@@ -161,13 +160,13 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     //Save the marketplace configurations
                     CompanyMarketplaceConfigurations.Repository.Save(listCompanyMarketplaceConfigurations);
 
-                    // Any save failure is written to the log and swallowed, so callers never see
-                    // it.
+                    // A save failure is written to the log and passed on to the caller.
                     tw.WriteLine("Companies saved successfully [MARKETPLACE]");
                 }
                 catch (Exception ex)
                 {
                     tw.WriteLine(ex.ToString());
+                    throw;
                 }
 
 

@@ -37,7 +37,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         public void Process(TextWriter tw, string sheetName)
         {
             tw.WriteLine("#Processing Companies...");
-            var excelPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
+            var excelPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             if (!File.Exists(excelPath))
             {
                 // Checked up front so a bad path fails before any configuration is read.
@@ -183,8 +183,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 
         /// <summary>
         /// Puts the status column just past the last non-empty cell of the header row, with the
-        /// message column after it. Example: a header row with 5 cells gives status at 5 and
-        /// message at 6.
+        /// message column after it, whatever cells are blank before it. Example: a header row whose
+        /// last cell is in column 4 gives status at 5 and message at 6.
         /// </summary>
         private void LoadIndexes(Row rowToProcess)
         {
@@ -195,7 +195,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                 var idx = 0;
                 foreach (Cell cell in rowToProcess)
                 {
-                    idx++;
+                    idx = cell.Column + 1;
                 }
 
                 this.IDX_IMPORTED = idx++;

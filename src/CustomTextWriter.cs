@@ -37,6 +37,17 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                 writer.Close();
             }
         }
+        /// <summary>
+        /// Dispose, as in a using block, closes the wrapped writers as Close does.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                Close();
+            }
+            base.Dispose(disposing);
+        }
         public override void Flush()
         {
             foreach(var writer in Writers)

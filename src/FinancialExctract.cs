@@ -10,6 +10,7 @@ using Fenlalio.CommonLibrary.Common;
 using Fenlalio.CommonLibrary.Entities;
 using System.Transactions;
 using System.Data;
+using System.Globalization;
 
 namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 {
@@ -38,9 +39,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         private DataTable LoadFromExcelFile(TextWriter tw, string sheetName)
         {
 
-            // Path.Combine gets a single element, so folder and file name are joined by plain
-            // concatenation and the ExcelFilePath setting must end with a separator.
-            string excelFilePath = Path.Combine(new string[] { ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"] });
+            // Path.Combine adds the separator when ExcelFilePath has none.
+            string excelFilePath = Path.Combine(new string[] { ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"] });
             tw.WriteLine(string.Format("Loading the data from {0}", excelFilePath));
 
             DataTable dt = new DataTable();
@@ -98,7 +98,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                         objFinancial.RevenueChange = item[REVENUE].ToString().Trim();
 
                     if (item[EBITDA] != DBNull.Value && !string.IsNullOrEmpty(item[EBITDA].ToString().Trim()))
-                        objFinancial.EBITDA = Convert.ToDecimal(item[EBITDA]);
+                        objFinancial.EBITDA = decimal.Parse(item[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands);
 
                     if (item[COMPANY_VAT] != DBNull.Value && !string.IsNullOrEmpty(item[COMPANY_VAT].ToString().Trim()))
                     {
@@ -158,7 +158,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             bool missingVAT = false;
 
             int intValue = 0;
-            double doubleValue = 0;
+            decimal decimalValue = 0;
 
             foreach (DataRow item in dt.Rows)
             {
@@ -197,7 +197,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     missingEbitda = true;
                     tw.WriteLine("Missing data in mandatory field at row {0}", dt.Rows.IndexOf(item).ToString());
                 }
-                else if (item[EBITDA] != DBNull.Value && !double.TryParse(item[EBITDA].ToString().Trim(), out doubleValue))
+                else if (item[EBITDA] != DBNull.Value && !decimal.TryParse(item[EBITDA].ToString().Trim(), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out decimalValue))
                 {
                     missingEbitda = true;
                     tw.WriteLine(string.Format("Invalid data in mandatory field {0} at row {1}", EBITDA, dt.Rows.IndexOf(item).ToString()));

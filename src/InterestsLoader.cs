@@ -55,9 +55,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             DateTime startTime = DateTime.Now;
             tw.WriteLine("#Processing Interests...");
 
-            // Path.Combine gets a single string here, so the directory setting must end with a
-            // separator or the file name is glued straight onto it.
-            string path = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
+            // Path.Combine adds the separator when ExcelFilePath has none.
+            string path = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             Workbook book = new Workbook(path);
             Worksheet workSheet = book.Worksheets[sheetName];
 

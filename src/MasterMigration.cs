@@ -33,6 +33,12 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             while (true)
             {
                 input = Console.ReadLine();
+                if (input == null)
+                {
+                    // The input ended before a valid number: nothing is run.
+                    tw.Close();
+                    return;
+                }
                 // TryParse accepts any integer, and also enum names. IsDefined rejects numbers
                 // outside the listed members.
                 if (Enum.TryParse<SheetValues>(input, out choice) && Enum.IsDefined(typeof(SheetValues), choice))

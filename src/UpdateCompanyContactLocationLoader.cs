@@ -41,9 +41,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         public void Process(TextWriter tw)
         {
             var start = DateTime.UtcNow;
-            // The two settings are concatenated, so ExcelFilePath must end with a directory
-            // separator. Path.Combine with one argument adds nothing.
-            var fileName = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]);
+            // Path.Combine adds the separator when ExcelFilePath has none.
+            var fileName = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             if (!File.Exists(fileName))
                 throw new FileNotFoundException("ExcelFilePath + ExcelFileName not found.");
 

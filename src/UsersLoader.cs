@@ -52,7 +52,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 
         public void Process(TextWriter tw, String sheetName)
         {
-            var usersToLoad = LoadFromExcel(Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"] + ConfigurationManager.AppSettings["ExcelFileName"]), sheetName);
+            var usersToLoad = LoadFromExcel(Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]), sheetName);
             tw.WriteLine(String.Format("Users To Load -> {0}", usersToLoad.Count));
             // Validation is all or nothing. One bad row logs its reason and no users are created.
             if(ValidateUsers(usersToLoad, tw))

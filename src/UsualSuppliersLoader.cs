@@ -52,11 +52,15 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             tw.WriteLine("1 = Override Old Usual Supplier List");
 
             ImportTypeEnum importType;
-            // Blocks until the operator enters a valid type; there is no way to skip a file from
-            // this prompt.
+            // Blocks until the operator enters a valid type, and aborts the import when the input
+            // ends; there is no way to skip a file from this prompt.
             while (true)
             {
                 var consoleImportType = Console.ReadLine();
+                if (consoleImportType == null)
+                {
+                    throw new EndOfStreamException("The input ended before an import type was entered.");
+                }
                 var successfullyParsed = Enum.TryParse<ImportTypeEnum>(consoleImportType, out importType);
                 // TryParse also accepts any integer and names in either case, so IsDefined is what
                 // restricts the answer to a declared import type; an out-of-range number like 7

@@ -43,6 +43,19 @@ namespace MasterMigration.Tests
         }
 
         [Fact]
+        public void AHeaderWithABlankCellPutsTheMarksPastItsLastColumn()
+        {
+            TestData.Reset();
+            TestData.Write(TestData.Workbook, "Companies", new object[] { "Code", "Name", null, "VAT", "WantToDO", "Email", "Phone", "CountryCode" },
+                new object[] { "ACME", "Acme Lda", "Acme", "PT500100200", "Buyer", "info@acme.pt", "912345678", "PT" });
+
+            new CompaniesLoader().Process(new StringWriter(), "Companies");
+
+            Assert.Equal("PT", TestData.Mark("Companies", 1, 7));
+            Assert.Equal("SUCCESS", TestData.Mark("Companies", 1, 8));
+        }
+
+        [Fact]
         public void AValueThatDoesNotConvertMarksTheRowAndStoresNothing()
         {
             TestData.Reset();

@@ -27,5 +27,17 @@ namespace MasterMigration.Tests
             Assert.Contains("#### Begining Companies Loader", logText);
             Assert.Contains("ExcelFilePath + ExcelFileName not found.", logText);
         }
+
+        [Fact]
+        public void DisposingTheLogWriterClosesTheWrappedWriters()
+        {
+            var log = new StringWriter();
+            using (var tw = new CustomTextWriter(log))
+            {
+                tw.WriteLine("line");
+            }
+
+            Assert.Throws<ObjectDisposedException>(() => log.Write("after"));
+        }
     }
 }
