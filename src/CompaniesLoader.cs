@@ -223,8 +223,8 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     continue;
                 }
                
-                var alias = propValue.StringValue;
-                EntityList<Company> companiesWithAlias = null;
+                var vat = propValue.StringValue;
+                EntityList<Company> companiesWithVat = null;
                 // The same static flag as in Process is cleared before this read-only lookup.
                 BusinessTransaction.PersistLog = false;
                 using (BusinessTransaction businessTransaction = new BusinessTransaction(typeof(CompaniesLoader).FullName,
@@ -241,13 +241,13 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     },new Fenlalio.CommonLibrary.BusinessTransactions.ProcessInfo(), false))
                 {
                     //Business transaction to get companies by VAT
-                    companiesWithAlias = Company.Repository.GetCompanyByVAT(alias, null);
+                    companiesWithVat = Company.Repository.GetCompanyByVAT(vat, null);
                 }
-                if (companiesWithAlias != null && companiesWithAlias.Count > 0)
+                if (companiesWithVat != null && companiesWithVat.Count > 0)
                 {
                     isValid = false;
                     // Row number is shown one-based to match what the spreadsheet displays.
-                    errorMessageBuilder.AppendLine($"VAT [{alias}] already exists on Next Platform at row {rowToProcess.Index + 1}; ");
+                    errorMessageBuilder.AppendLine($"VAT [{vat}] already exists on Next Platform at row {rowToProcess.Index + 1}; ");
                 }
             }
 
@@ -263,7 +263,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         /// <summary>
         /// Joins the messages one per line into a single error cell.
         /// </summary>
-        private void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet,
+        private void WriteErrorExcel(TextWriter tw, Worksheet worksheet,
             int rowIndex, IEnumerable<string> errorMessages)
         {
             var builder = new StringBuilder();
@@ -271,23 +271,23 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             {
                 builder.AppendLine(error);
             }
-            WriteErrorExcel(tw, contractsSheet, rowIndex, builder.ToString());
+            WriteErrorExcel(tw, worksheet, rowIndex, builder.ToString());
         }
 
-        private void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, string errorMessage)
+        private void WriteErrorExcel(TextWriter tw, Worksheet worksheet, int rowIndex, string errorMessage)
         {
             tw.WriteLine(errorMessage);
             // The positions must already be set; with -1 the cell access fails.
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
+            worksheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
+            worksheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
 
         }
 
-        private void WriteSuccessExcel(Worksheet contractsSheet, int rowIndex, string message = null)
+        private void WriteSuccessExcel(Worksheet worksheet, int rowIndex, string message = null)
         {
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
+            worksheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
             // Clears any error message left from an earlier run of the same row.
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
+            worksheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
         }
 
 

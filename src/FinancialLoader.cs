@@ -48,25 +48,25 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     {
                         // Tracks the highest fiscal year of this company; on a tie the first row
                         // read wins because only a strictly greater year replaces it.
-                        Financial currenFisicalYear = null;
+                        Financial latestFiscalYear = null;
                         foreach (Financial financial in financialList[vat])
                         {
                             Financial.Repository.Save(financial);
-                            if (currenFisicalYear == null)
+                            if (latestFiscalYear == null)
                             {
-                                currenFisicalYear = financial;
+                                latestFiscalYear = financial;
                             }
-                            else if (financial.FiscalYear > currenFisicalYear.FiscalYear)
+                            else if (financial.FiscalYear > latestFiscalYear.FiscalYear)
                             {
-                                currenFisicalYear = financial;
+                                latestFiscalYear = financial;
                             }
                         }
 
-                        // Every list has at least one record, so currenFisicalYear is set here; a
+                        // Every list has at least one record, so latestFiscalYear is set here; a
                         // company without a profile gets a new one.
-                        CompanyProfile p = CompanyProfile.Repository.GetByOwner(currenFisicalYear.CompanyFinancialRecords.Id).FirstOrDefault() ?? new CompanyProfile();
-                        p.Owner = currenFisicalYear.CompanyFinancialRecords;
-                        p.SelectedFiscalYear = currenFisicalYear;
+                        CompanyProfile p = CompanyProfile.Repository.GetByOwner(latestFiscalYear.CompanyFinancialRecords.Id).FirstOrDefault() ?? new CompanyProfile();
+                        p.Owner = latestFiscalYear.CompanyFinancialRecords;
+                        p.SelectedFiscalYear = latestFiscalYear;
                         CompanyProfile.Repository.Save(p);
                     }
 

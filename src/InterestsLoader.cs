@@ -159,7 +159,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 
                             // The save and the SUCCESS marking share one scope. If the save
                             // throws, the catch below marks the group ERROR instead.
-                            using (TransactionScope ts1 = new TransactionScope(TransactionScopeOption.Required, BaseEntity.DefaultTransactionOptions))
+                            using (TransactionScope transactionScope = new TransactionScope(TransactionScopeOption.Required, BaseEntity.DefaultTransactionOptions))
                             {
                                 BusinessTransaction.PersistLog = false;
                                 using (var bt = new BusinessTransaction(typeof(InterestsLoader).FullName, new ApplicationInfo { ClientApplicationName = CommonSettings.ApplicationName, ClientApplicationDateTime = DateTime.UtcNow }, new SessionInfo { ResponsibleUser = CommonSettings.SystemUserCode, LoggedCompanyCode = CommonSettings.SystemCompanyCode, CultureCode = CultureInfo.CurrentCulture.Name }, new ProcessInfo(), false))
@@ -168,7 +168,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                                 }
 
                                 WriteSuccessExcel(workSheet, rows);
-                                ts1.Complete();
+                                transactionScope.Complete();
                             }
                         }
                     }
@@ -470,22 +470,22 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         /// <summary>
         /// Writes the same message to every row in the group and echoes it to the log once.
         /// </summary>
-        private void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, List<int> rowsIndex, string errorMessage)
+        private void WriteErrorExcel(TextWriter tw, Worksheet workSheet, List<int> rowsIndex, string errorMessage)
         {
             tw.WriteLine(errorMessage);
             foreach (var rowIndex in rowsIndex)
             {
-                contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
-                contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
+                workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
+                workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
             }
         }
 
-        private void WriteSuccessExcel(Worksheet contractsSheet, List<int> rowsIndex, string message = null)
+        private void WriteSuccessExcel(Worksheet workSheet, List<int> rowsIndex, string message = null)
         {
             foreach (var rowIndex in rowsIndex)
             {
-                contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
-                contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
+                workSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
+                workSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
             }
         }
     }

@@ -3,7 +3,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
     /// <summary>
     /// Explicit values keep each member's number fixed if members are reordered.
     /// </summary>
-    public enum MigrationCoutnry
+    public enum MigrationCountry
     {
         CZ = 0,
         PT = 1,

@@ -152,19 +152,19 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         /// It then reserves the next two columns for the result markers. For example, if the
         /// headers are in columns 0, 1 and 4, IMPORTED is 5 and ERROR_MESSAGE is 6.
         /// </summary>
-        private void LoadIndexes(Worksheet contractsSheet)
+        private void LoadIndexes(Worksheet worksheet)
         {
             var ca = new CellArea
             {
                 StartRow = 0,
                 StartColumn = 0,
-                EndRow = contractsSheet.Cells.MaxDataRow + 1,
-                EndColumn = contractsSheet.Cells.MaxDataColumn + 1
+                EndRow = worksheet.Cells.MaxDataRow + 1,
+                EndColumn = worksheet.Cells.MaxDataColumn + 1
             };
             // FindString with a null previous cell starts the search from the beginning of the
             // area. A cell whose text merely contains "Code", such as "CountryCode", could also
             // match depending on the find options.
-            var cell = contractsSheet.Cells.FindString(CODE, null, ca);
+            var cell = worksheet.Cells.FindString(CODE, null, ca);
             if (cell != null && cell.Row < ca.EndRow)
             {
                 IDX_CODE = cell.Column;
@@ -175,7 +175,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             }
             else throw new ArgumentException(String.Format("Column Not Found {0}", CODE));
 
-            cell = contractsSheet.Cells.FindString(COUNTRYCODE, null, ca);
+            cell = worksheet.Cells.FindString(COUNTRYCODE, null, ca);
             if (cell != null && cell.Row < ca.EndRow)
             {
                 IDX_COUNTRYCODE = cell.Column;
@@ -186,7 +186,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             }
             else throw new ArgumentException(String.Format("Column Not Found {0}", COUNTRYCODE));
 
-            cell = contractsSheet.Cells.FindString(NUTS, null, ca);
+            cell = worksheet.Cells.FindString(NUTS, null, ca);
             if (cell != null && cell.Row < ca.EndRow)
             {
                 IDX_NUTS = cell.Column;
@@ -202,27 +202,27 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             highestColumn++; IDX_ERROR_MESSAGE = highestColumn;
         }
 
-        private void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, IEnumerable<String> errorMessages)
+        private void WriteErrorExcel(TextWriter tw, Worksheet worksheet, int rowIndex, IEnumerable<String> errorMessages)
         {
             var message = new StringBuilder();
             foreach (var item in errorMessages)
             {
                 message.AppendLine(item);
             }
-            WriteErrorExcel(tw, contractsSheet, rowIndex, message.ToString());
+            WriteErrorExcel(tw, worksheet, rowIndex, message.ToString());
         }
 
-        private void WriteErrorExcel(TextWriter tw, Worksheet contractsSheet, int rowIndex, String errorMessage)
+        private void WriteErrorExcel(TextWriter tw, Worksheet worksheet, int rowIndex, String errorMessage)
         {
             tw.WriteLine(errorMessage);
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
+            worksheet.Cells[rowIndex, IDX_IMPORTED].Value = "ERROR";
+            worksheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = errorMessage;
         }
 
-        private void WriteSuccessExcel(Worksheet contractsSheet, int rowIndex, String message)
+        private void WriteSuccessExcel(Worksheet worksheet, int rowIndex, String message)
         {
-            contractsSheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
-            contractsSheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
+            worksheet.Cells[rowIndex, IDX_IMPORTED].Value = "SUCCESS";
+            worksheet.Cells[rowIndex, IDX_ERROR_MESSAGE].Value = message;
         }
     }
 }
