@@ -45,12 +45,11 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             // Path.Combine adds the separator when ExcelFilePath has none.
             var excelPath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             //excel import
-            DataTable companiesToFix = new DataTable();
             var workbook = new Aspose.Cells.Workbook(excelPath);
             var worksheet = workbook.Worksheets[sheetName];
             // The first row is taken as column names, so the data rows start on the second sheet
             // row and every cell comes back as a string.
-            companiesToFix = worksheet.Cells.ExportDataTableAsString(0, 0, worksheet.Cells.MaxRow + 1, worksheet.Cells.MaxColumn + 1, true);
+            DataTable companiesToFix = worksheet.Cells.ExportDataTableAsString(0, 0, worksheet.Cells.MaxRow + 1, worksheet.Cells.MaxColumn + 1, true);
             companiesToFix.AcceptChanges();
 
             tw.Write($"Closing the Excel sheet with name {sheetName}..." + Environment.NewLine);
@@ -148,7 +147,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             using (BusinessTransaction businessTransaction = new BusinessTransaction(entityFullName, applicationInformation,
                 new SessionInfo()
                 {
-                    ResponsibleUser = $"Fenlalio",
+                    ResponsibleUser = "Fenlalio",
                     LoggedCompanyCode = CommonSettings.SystemCompanyCode,
                     CultureCode = CultureInfo.CurrentCulture.Name
                 }, new ProcessInfo(), false))

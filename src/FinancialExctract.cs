@@ -40,17 +40,16 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         {
 
             // Path.Combine adds the separator when ExcelFilePath has none.
-            string excelFilePath = Path.Combine(new string[] { ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"] });
+            string excelFilePath = Path.Combine(ConfigurationManager.AppSettings["ExcelFilePath"], ConfigurationManager.AppSettings["ExcelFileName"]);
             tw.WriteLine(string.Format("Loading the data from {0}", excelFilePath));
 
-            DataTable dt = new DataTable();
             Workbook wb = new Workbook(excelFilePath);
             // access  worksheets  by  name
             Worksheet worksheetExtracted = wb.Worksheets[sheetName];
 
             //Copying the data from Excel to DataTable
 
-            dt = worksheetExtracted.Cells.ExportDataTableAsString(0, 0, worksheetExtracted.Cells.MaxRow + 1, worksheetExtracted.Cells.MaxColumn + 1, true);
+            DataTable dt = worksheetExtracted.Cells.ExportDataTableAsString(0, 0, worksheetExtracted.Cells.MaxRow + 1, worksheetExtracted.Cells.MaxColumn + 1, true);
             // The first sheet row becomes the column names, so the sheet headers must match the
             // FISCAL_YEAR, REVENUE, EBITDA and COMPANY_VAT constants exactly or the row lookups
             // below throw.
@@ -102,8 +101,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
 
                     if (item[COMPANY_VAT] != DBNull.Value && !string.IsNullOrEmpty(item[COMPANY_VAT].ToString().Trim()))
                     {
-                        string companyVAT = "";
-                        companyVAT = item[COMPANY_VAT].ToString().Trim();
+                        string companyVAT = item[COMPANY_VAT].ToString().Trim();
 
                         // Matching uses the trimmed cell text and an exact, case-sensitive VAT
                         // comparison.

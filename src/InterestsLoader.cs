@@ -77,7 +77,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                         // Reset before each row so a failure reported by the catch below marks
                         // only the current group, not the previous one.
                         rows = new List<int>();
-                        List<InterestCategoryRefData> categories = new List<InterestCategoryRefData>();
+                        List<InterestCategoryRefData> categories;
 
                         for (int col = 0; col < data.Length; col++)
                         {

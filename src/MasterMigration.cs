@@ -55,46 +55,46 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                 switch (choice)
                 {
                     case SheetValues.Companies:
-                        tw.WriteLine(string.Format("#### Begining Companies Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Companies Loader - {0} \n", DateTime.Now));
                         CompaniesLoader companiesLoader = new CompaniesLoader();
                         companiesLoader.Process(tw, choice.ToString());
-                        tw.WriteLine(string.Format("#### Finished Companies Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Companies Loader - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.Users:
-                        tw.WriteLine(string.Format("#### Begining Users Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Users Loader - {0} \n", DateTime.Now));
                         UsersLoader loaderData = new UsersLoader();
                         loaderData.Process(tw, choice.ToString());
-                        tw.WriteLine(string.Format("#### Finished Users Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Users Loader - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.Financial:
-                        tw.WriteLine(string.Format("#### Begining Financial Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Financial Loader - {0} \n", DateTime.Now));
                         var loader = new FinancialExctract();
                         loader.ExcelDataAccess(tw, choice.ToString());
-                        tw.WriteLine(string.Format("#### Finished Financial Loader - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Financial Loader - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.Interests:
-                        tw.WriteLine(string.Format("#### Begining Interests Loader Data - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Interests Loader Data - {0} \n", DateTime.Now));
                         InterestsLoader interestsLoader = new InterestsLoader();
                         interestsLoader.Process(tw, choice.ToString());
-                        tw.WriteLine(string.Format("#### Finished Interests Loader Data - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Interests Loader Data - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.UsualSupplier:
-                        tw.WriteLine(string.Format("#### Begining Usual Suppliers Loader Data - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Usual Suppliers Loader Data - {0} \n", DateTime.Now));
                         UsualSuppliersLoader usualSuppliersLoader = new UsualSuppliersLoader();
                         usualSuppliersLoader.Process(tw);
-                        tw.WriteLine(string.Format("#### Finished Usual Suppliers Loader Data - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Usual Suppliers Loader Data - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.CompaniesFixMkt:
-                        tw.WriteLine(string.Format("#### Begining Companies Fix Marketplace - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Companies Fix Marketplace - {0} \n", DateTime.Now));
                         CompaniesFixMarketplaceLoader fixCompaniesMarketplaceLoader = new CompaniesFixMarketplaceLoader();
                         fixCompaniesMarketplaceLoader.Process(tw, choice.ToString());
-                        tw.WriteLine(string.Format("#### Finished Companies Fix Marketplace - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Companies Fix Marketplace - {0} \n", DateTime.Now));
                         break;
                     case SheetValues.UpdateCompanyContactLocation:
-                        tw.WriteLine(string.Format("#### Begining Update Company Contact Location - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Begining Update Company Contact Location - {0} \n", DateTime.Now));
                         UpdateCompanyContactLocationLoader updateCompanyContactLocationLoader = new UpdateCompanyContactLocationLoader();
                         updateCompanyContactLocationLoader.Process(tw);
-                        tw.WriteLine(string.Format("#### Finished Update Company Contact Location - {0} \n", Convert.ToString(DateTime.Now)));
+                        tw.WriteLine(string.Format("#### Finished Update Company Contact Location - {0} \n", DateTime.Now));
                         break;
                     default:
                         // This is reached only for a defined member with no case, since input is

@@ -64,12 +64,10 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                     // loop rolls back all rows already persisted.
                     using (var trans = new TransactionScope(TransactionScopeOption.Required, BaseEntity.DefaultTransactionOptions))
                     {
-                        User user = null;
-                        UserAccess userAccess = null;
                         int countLoaded = 0;
                         foreach (var item in usersToLoad)
                         {
-                            user = new User();
+                            var user = new User();
                             user.DefaultMarketplaceConfiguration = ConfigurationManager.AppSettings["DefaultMarketplaceConfiguration"];
                             user.UsersAccess = new EntityList<UserAccess>();
                             // The raw sheet value is mapped to a culture. Codes that are not
@@ -87,11 +85,11 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                             user.CountryVersion = countryLocationReference.Version;
                             user.CountryNorm = countryLocationReference.Norm;
                             user.TimeZoneRefDataCode = gmtTimeZone;
-                            userAccess = new UserAccess();
-                            userAccess.UserName = Convert.ToString(item[IDX_USER_NAME]);
+                            var userAccess = new UserAccess();
+                            userAccess.UserName = item[IDX_USER_NAME];
                             // The password is stored as a hash. ValidateUsers has already rejected
                             // rows with an empty password.
-                            userAccess.Password = SignatureHelper.PasswordHash(Convert.ToString(item[IDX_PASSWORD]));
+                            userAccess.Password = SignatureHelper.PasswordHash(item[IDX_PASSWORD]);
                             userAccess.IsConfirmed = true;
                             userAccess.ActivationState = BaseStateEnum.Active;
                             userAccess.AccessType = AccessTypesEnum.Local;
@@ -212,7 +210,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             {
                 foreach (var item in usersToLoad)
                 {
-                    var userName = Convert.ToString(item[IDX_USER_NAME]);
+                    var userName = item[IDX_USER_NAME];
                     var companyFiscalId = item[IDX_COMPANY_FISCAL_ID];
                     var password = !string.IsNullOrEmpty(item[IDX_PASSWORD])?item[IDX_PASSWORD]:string.Empty;
                     var lista = UserAccess.Repository.GetUserAccessByUserName(userName);
@@ -413,7 +411,6 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
             // Starts after the header row. The do-while reads row 1 even when the sheet has only a
             // header.
             int i = 1;
-            Cell cel = null;
             do
             {
                 String[] cols = new String[highestColumn + 1];
@@ -421,7 +418,7 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
                 for (var x = 0; x < cols.Length; x++)
                 {
                     rowEmpty = false;
-                    cel = mainSheet.Cells[i, x];
+                    var cel = mainSheet.Cells[i, x];
                     var value = cel.Value != null ? cel.Value.ToString() : null;
                     // A row is treated as empty only when column 0 is blank, whatever the other
                     // cells hold. Such rows are skipped, not treated as the end of data.

@@ -145,12 +145,9 @@ namespace AlneDex.Database.Community.Migration.MasterMigration.Loading
         /// </summary>
         private static string StoreFileInArchive(string filePath, string fileName, string userCode, string companyCode)
         {
-            string result;
             var clientArchive = new ClientArchive();
             var file = File.ReadAllBytes(filePath);
-            result = clientArchive.StoreTempFileFromByteArr(fileName, file, userCode, companyCode);
-
-            return result;
+            return clientArchive.StoreTempFileFromByteArr(fileName, file, userCode, companyCode);
         }
     }
 }
